@@ -75,7 +75,7 @@ internal static class RestoreRunner
                     ui.OnStatus("Starting " + Path.GetFileNameWithoutExtension(w.ExePath) + "…");
                     Thread.Sleep(rnd.Next(150, 450));
                     bool found = rnd.Next(12) != 0;
-                    ui.OnState(w, found ? WindowRestoreState.Opened : WindowRestoreState.Missing);
+                    ui.OnState(w, found ? WindowRestoreState.Placed : WindowRestoreState.Missing);
                     if (found) placed++; else missing++;
                 }
             }

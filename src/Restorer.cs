@@ -262,7 +262,7 @@ internal sealed class Restorer
 					var open = Elevated();
 					foreach (var a in open)
 						handedOff.Add(a);
-					var items = adminToLaunch.Select(w => (w, IntPtr.Zero))
+					var items = adminToLaunch.Select(w => (w, nint.Zero))
 						.Concat(open.Select(a => (a.Saved, a.Hwnd))).ToList();
 					adminSession = AdminSession.Start(_snap, items,
 						_observer?.OwnerWindow ?? IntPtr.Zero);
@@ -365,7 +365,7 @@ internal sealed class Restorer
 			// folders once per missing window.
 			var matchedPids = assignments.Where(a => Launcher.LaunchKey(a.Saved) == group.Key)
 				.Select(a => a.Saved.ProcessId).ToHashSet();
-			var count = any.Kind == LaunchKind.Executable
+			var count = any.Kind == LaunchKind.Exe
 				? group.Select(w => w.ProcessId).Distinct().Count(pid => !matchedPids.Contains(pid))
 				: matchedPids.Count == 0 ? 1 : 0;
 			if (any.Kind == LaunchKind.ExplorerFolder)
@@ -609,7 +609,7 @@ internal sealed class Restorer
 	/// The document a saved window has open, for apps that keep one document per window.
 	private static string? DocumentOf(WindowInfo w)
 	{
-		if (w.Kind != LaunchKind.Executable)
+		if (w.Kind != LaunchKind.Exe)
 			return null;
 		var args = Launcher.CleanArguments(w);
 		if (args == null)

@@ -1,7 +1,6 @@
 using System.Drawing.Drawing2D;
 using System.Text.Json;
 using Microsoft.Win32;
-using WinRT.Interop;
 
 namespace Rewindow;
 

@@ -256,7 +256,7 @@ internal sealed class TrayApp : ApplicationContext
     private void UpdateLicenseItem()
     {
         var lic = License.Current;
-        _license.Visible = lic.State != LicenseState.Full;
+        _license.Visible = lic.State != LicenseState.Licensed;
         _license.Text = lic.State == LicenseState.Expired
             ? "Trial ended – buy ReWindow…"
             : "Buy ReWindow… (" + lic.Summary.ToLowerInvariant() + ")";

@@ -149,7 +149,7 @@ static class Program
                         if (result != null) Console.WriteLine(result);
                         if (ui == null || ui.IsDisposed || !ui.Visible) ctx.ExitThread();
                     }
-                    ui = RestoreRunner.Start(snap, settings, background: false, onDone: OnRestoreCompleted);
+                    ui = RestoreRunner.Start(snap, settings, waitForSystem: false, done: OnRestoreCompleted);
                     if (ui != null)
                     {
                         ui.FormClosed += (_, _) => { if (restoreDone) ctx.ExitThread(); };
@@ -260,7 +260,7 @@ static class Program
                 foreach (var w in normal) ui.OnState(w, WindowRestoreState.Placed);
                 Pump(1200);
                 ui.OnStatus($"Waiting for you: {elevated.Count} window(s) need administrator permission");
-                ui.RequestAdminApproval(elevated, @continue: true, res => { });
+                ui.RequestAdminApproval(elevated, launchNeeded: true, res => { });
                 Pump(900);
                 return Capture();
 
@@ -381,7 +381,7 @@ static class Program
         while (DateTime.Now < deadline)
         {
             int added = 0;
-            Native.EnumWindows((h, _) => { if (WindowCapture.IsAppWindow(h, out _) && seen.Add(h)) added++; return true; }, 0);
+            Native.EnumWindows((h, _) => { if (WindowCapture.IsAppWindow(h, out var _) && seen.Add(h)) added++; return true; }, 0);
             if (added > 0 && DateTime.Now > start.AddSeconds(1)) lastAdded = DateTime.Now;   // startup windows already existed at `start`
             if ((DateTime.Now - lastAdded).TotalSeconds >= settings.SettleQuietSeconds) break;
             Thread.Sleep(1000);

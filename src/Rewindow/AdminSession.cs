@@ -186,7 +186,7 @@ internal sealed class AdminSession
 		var preassigned = new Dictionary<WindowInfo, nint>(ReferenceEqualityComparer.Instance);
 		foreach (Item item in payload.Items.Where(i => i.Hwnd != 0))
 		{
-			preassigned[item.Window] = new nint(item.Hwnd);
+			preassigned[item.Window] = (nint)item.Hwnd;
 		}
 
 		Log.Write($"Admin session started: {snap.Windows.Count - preassigned.Count} to launch, {preassigned.Count} to position");
@@ -257,5 +257,10 @@ internal sealed class AdminSession
 		}
 
 		public void OnFinished(RestoreResult result) => Append($"done\t{result.Launched}");
+
+		public void RequestAdminApproval(IReadOnlyList<WindowInfo> windows, bool launchNeeded, Action<bool> decide)
+			=> decide(true);
+
+		public nint OwnerWindow => IntPtr.Zero;
 	}
 }

@@ -20,7 +20,6 @@ interface IRestoreObserver
     void OnState(WindowInfo window, WindowRestoreState state);
     void OnStatus(string text);
     void OnFinished(RestoreResult result);
-    void RequestAdminApproval(IReadOnlyList<WindowInfo> windows, bool launchNeeded, Action<bool> decide)
-        => decide(true);
-    nint OwnerWindow => IntPtr.Zero;
+    void RequestAdminApproval(IReadOnlyList<WindowInfo> windows, bool launchNeeded, Action<bool> decide);
+    nint OwnerWindow { get; }
 }

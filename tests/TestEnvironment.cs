@@ -1,0 +1,18 @@
+using System.Runtime.CompilerServices;
+
+namespace Rewindow.Tests;
+
+/// Every test run gets its own data folder (and Mono registry), away from the real ones.
+internal static class TestEnvironment
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "rewindow-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("HOME", Root);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+    }
+}
