@@ -1,21 +1,48 @@
 namespace Rewindow;
 
-// Placeholder until issue 8.
-internal sealed class GlobalHotkey(Action pressed) : IDisposable
+/// A system-wide keyboard shortcut, registered for a hidden window that receives WM_HOTKEY.
+internal sealed class GlobalHotkey : NativeWindow, IDisposable
 {
-    public bool Set(string hotkey) => false;
-    public void Dispose() { }
-}
+    private const int WM_HOTKEY = 0x0312;
+    private const int Id = 1;
+    private readonly Action _pressed;
+    private bool _registered;
 
-// Placeholder until issue 8.
-internal static class DesktopIcons
-{
-    public static bool Toggle() => false;
-    public static bool AreVisible() => true;
-}
+    public GlobalHotkey(Action pressed)
+    {
+        _pressed = pressed;
+        CreateHandle(new CreateParams { Caption = "ReWindow hotkey" });
+    }
 
-// Placeholder until issue 8.
-internal static class TrayMenuRenderer
-{
-    public static void Apply(ContextMenuStrip menu) { }
+    /// "[Ctrl+][Alt+][Shift+][Win+]X"; empty turns the shortcut off. False when it is malformed or taken.
+    public bool Set(string hotkey)
+    {
+        if (_registered) Native.UnregisterHotKey(Handle, Id);
+        _registered = false;
+        if (string.IsNullOrWhiteSpace(hotkey)) return true;
+
+        uint modifiers = 0x4000;   // MOD_NOREPEAT
+        var parts = hotkey.Split('+').Select(p => p.Trim()).ToList();
+        foreach (var part in parts.Take(parts.Count - 1))
+            modifiers |= part.ToLowerInvariant() switch
+            {
+                "alt" => 1u, "ctrl" or "control" => 2u, "shift" => 4u, "win" => 8u,
+                _ => 0u,
+            };
+        if (!Enum.TryParse(parts[^1], true, out Keys key) || (modifiers & 0xF) == 0)
+            return false;
+        return _registered = Native.RegisterHotKey(Handle, Id, modifiers, (uint)key);
+    }
+
+    protected override void WndProc(ref Message m)
+    {
+        if (m.Msg == WM_HOTKEY) _pressed();
+        base.WndProc(ref m);
+    }
+
+    public void Dispose()
+    {
+        Set("");
+        DestroyHandle();
+    }
 }

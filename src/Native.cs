@@ -14,6 +14,8 @@ internal static class Native
     public const long WS_EX_NOACTIVATE = 0x08000000;
     public const uint GW_OWNER = 4;
     public const int DWM_CLOAKED_SHELL = 2;
+    public const int SW_HIDE = 0;
+    public const int SW_SHOW = 5;
     public const int SW_SHOWMINIMIZED = 2;
     public const int SW_SHOWMAXIMIZED = 3;
     public const int SW_SHOWNOACTIVATE = 4;
@@ -53,6 +55,18 @@ internal static class Native
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "FindWindowW")]
     public static extern nint FindWindow(string? className, string? title);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "FindWindowExW")]
+    public static extern nint FindWindowEx(nint parent, nint after, string? className, string? title);
+
+    [DllImport("user32.dll")]
+    public static extern bool ShowWindow(nint hwnd, int cmd);
+
+    [DllImport("user32.dll")]
+    public static extern bool RegisterHotKey(nint hwnd, int id, uint modifiers, uint key);
+
+    [DllImport("user32.dll")]
+    public static extern bool UnregisterHotKey(nint hwnd, int id);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "GetWindowTextLengthW")]
     public static extern int GetWindowTextLength(nint hwnd);
