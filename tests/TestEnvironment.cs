@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 
 namespace Rewindow.Tests;
 
-/// Every test run gets its own data folder (and Mono registry), away from the real ones.
+/// Every test run gets its own data folder, away from the real one (test.runsettings moves the Mono registry).
 internal static class TestEnvironment
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "rewindow-tests-" + Guid.NewGuid().ToString("N"));
