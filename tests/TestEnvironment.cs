@@ -14,5 +14,6 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Environment.SetEnvironmentVariable("REWINDOW_DESKTOP", Path.Combine(Root, "desktop.txt"));   // the stand-in's (stubs/)
     }
 }

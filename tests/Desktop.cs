@@ -1,0 +1,56 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+namespace Rewindow.Tests;
+
+/// The stand-in Windows desktop (stubs/) for tests: writes its state file, starts and stops stand-in
+/// apps and reads the state back. There is one state file per test run, so tests using it share the
+/// collection Desktop.Collection. Run the tests through stubs/env (README).
+internal sealed class Desktop : IDisposable
+{
+    public const string Collection = "stand-in desktop";
+    public static readonly string StatePath = Environment.GetEnvironmentVariable("REWINDOW_DESKTOP")!;
+    /// stubs/env puts stubs/lib first on LD_LIBRARY_PATH.
+    private static readonly string Apps = Path.Combine((Environment.GetEnvironmentVariable("LD_LIBRARY_PATH") ?? "").Split(':')[0], "apps");
+    private readonly List<Process> _started = [];
+
+    /// A desktop with these monitors (the fields after "monitor") and no windows.
+    public Desktop(params string[] monitors) => File.WriteAllLines(StatePath, monitors.Select(m => "monitor\t" + m));
+
+    /// Starts a stand-in app (notepad, editor, viewer) as Launcher would, and waits for its window.
+    public Process Start(string app, string arguments = "")
+    {
+        var p = Process.Start(new ProcessStartInfo(Path.Combine(Apps, app + ".exe"), arguments) { UseShellExecute = false })!;
+        _started.Add(p);
+        for (var i = 0; i < 100 && Hwnd(p) == 0; i++)
+            Thread.Sleep(50);
+        Assert.NotEqual(0, Hwnd(p));
+        return p;
+    }
+
+    /// Ends an app the way a user closes it: its window goes with it.
+    public static void Stop(Process p)
+    {
+        kill(p.Id, 15);
+        p.WaitForExit(5000);
+    }
+
+    /// Adds a line (its tab-separated fields) at the bottom: "window", handle, pid, class, state, normal rect, flags, title.
+    public static void Add(params object[] fields) => File.AppendAllLines(StatePath, [string.Join("\t", fields)]);
+
+    /// The fields of every window line, topmost first.
+    public static List<string[]> Windows() =>
+        File.ReadAllLines(StatePath).Select(l => l.Split('\t')).Where(f => f[0] == "window").ToList();
+
+    public static nint Hwnd(Process p) =>
+        Windows().Where(f => f[2] == p.Id.ToString()).Select(f => (nint)Convert.ToInt64(f[1], 16)).FirstOrDefault();
+
+    public void Dispose()
+    {
+        foreach (var p in _started.Where(p => !p.HasExited))
+            Stop(p);
+    }
+
+    [DllImport("libc")]
+    private static extern int kill(int pid, int signal);
+}
