@@ -19,7 +19,10 @@ internal static class Launcher
         _ => (w.ExePath + " " + CleanArguments(w)).Trim(),
     };
 
-    public static string? CleanArguments(WindowInfo w) => w.Arguments;
+    /// The arguments the window's process was started with, as they would be passed again; packaged apps
+    /// and folders are started by their identity and take none.
+    public static string? CleanArguments(WindowInfo w) =>
+        w.Kind != LaunchKind.Exe || string.IsNullOrWhiteSpace(w.Arguments) ? null : w.Arguments!.Trim();
 
     public static bool IsBackgroundProcess(string? commandLine) =>
         commandLine != null && BackgroundMarkers.Any(m => commandLine.Contains(m, StringComparison.OrdinalIgnoreCase));
