@@ -508,7 +508,8 @@ typedef struct { char *out; size_t len, max; } Buf;
 static int append_arg(const char *a, void *arg)
 {
     Buf *b = arg;
-    int quote = !*a || strpbrk(a, " \t");
+    /* Backslashes too: Mono's Process.Start reads them as escapes outside quotes, Windows never does. */
+    int quote = !*a || strpbrk(a, " \t\\");
     int n = snprintf(b->out + b->len, b->max - b->len, "%s%s%s%s", b->len ? " " : "", quote ? "\"" : "", a, quote ? "\"" : "");
     if (n > 0) b->len += n;
     if (b->len >= b->max) b->len = b->max - 1;
