@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace Rewindow.Tests;
 
 [Collection(Desktop.Collection)]
@@ -19,9 +17,9 @@ public class CaptureTests
         var gone = desktop.Start("viewer", "gone");
         gone.Kill();                                              // its window stays behind, its process is gone
         gone.WaitForExit();
-        Place(Desktop.Hwnd(notepad), 1, new RECT(2000, 100, 2600, 500));
-        Place(Desktop.Hwnd(editor), 3, new RECT(100, 100, 900, 700));
-        Place(Desktop.Hwnd(viewer), 2, new RECT(2100, 200, 2900, 800));
+        Desktop.Place(Desktop.Hwnd(notepad), 1, new RECT(2000, 100, 2600, 500));
+        Desktop.Place(Desktop.Hwnd(editor), 3, new RECT(100, 100, 900, 700));
+        Desktop.Place(Desktop.Hwnd(viewer), 2, new RECT(2100, 200, 2900, 800));
         var id = notepad.Id;
         Desktop.Add("window", "0x9001", id, "x", "normal", "0,0,300,300", "hidden", "Hidden");
         Desktop.Add("window", "0x9002", id, "x", "normal", "0,0,300,300", "tool", "Tool");
@@ -79,11 +77,5 @@ public class CaptureTests
         Assert.Matches("^[0-9a-f]{12}$", id);
         Assert.Equal(id, Monitors.Fingerprint([now[1], now[0]]));
         Assert.NotEqual(id, Monitors.Fingerprint([now[0], M(@"\\.\DISPLAY3", "C", 2000)]));
-    }
-
-    static void Place(nint hwnd, int showCmd, RECT normal)
-    {
-        var wp = new WINDOWPLACEMENT { length = Marshal.SizeOf<WINDOWPLACEMENT>(), showCmd = showCmd, rcNormalPosition = normal };
-        Assert.True(Native.SetWindowPlacement(hwnd, ref wp));
     }
 }

@@ -45,10 +45,23 @@ internal sealed class Desktop : IDisposable
     public static nint Hwnd(Process p) =>
         Windows().Where(f => f[2] == p.Id.ToString()).Select(f => (nint)Convert.ToInt64(f[1], 16)).FirstOrDefault();
 
+    public static void Place(nint hwnd, int showCmd, RECT normal)
+    {
+        var wp = new WINDOWPLACEMENT { length = Marshal.SizeOf<WINDOWPLACEMENT>(), showCmd = showCmd, rcNormalPosition = normal };
+        Assert.True(Native.SetWindowPlacement(hwnd, ref wp));
+    }
+
+    /// Where a window is now: its show state and normal position, as the state file has them.
+    public static (string State, string Rect) Where(Process p) =>
+        Windows().Where(f => f[2] == p.Id.ToString()).Select(f => (f[4], f[5])).Single();
+
+    /// Ends the apps of every window left, those a restore started too.
     public void Dispose()
     {
-        foreach (var p in _started.Where(p => !p.HasExited))
-            Stop(p);
+        foreach (var pid in Windows().Select(f => int.Parse(f[2])).Where(pid => pid > 0 && pid != Environment.ProcessId).Distinct())
+            kill(pid, 15);
+        foreach (var p in _started)
+            p.WaitForExit(5000);
     }
 
     [DllImport("libc")]
