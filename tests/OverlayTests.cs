@@ -1,0 +1,58 @@
+using System.Diagnostics;
+using System.Windows.Forms;
+
+namespace Rewindow.Tests;
+
+[Collection(Desktop.Collection)]
+public class OverlayTests
+{
+    [Fact]
+    public void ProgressWindowFollowsARealRestoreToItsSummaryAndClosesItself()
+    {
+        using var desktop = new Desktop(RestoreTests.Left);
+        var notepad = desktop.Start("notepad");
+        desktop.Start("editor");
+        var snap = WindowCapture.TakeSnapshot(RestoreTests.Fast());
+        Desktop.Stop(notepad);
+        var settings = RestoreTests.Fast();
+        settings.AutoCloseProgressSeconds = 1;
+
+        RestoreResult? result = null;
+        var done = false;
+        var ui = RestoreRunner.Start(snap, settings, waitForSystem: false, r => { result = r; done = true; })!;
+        var clock = Stopwatch.StartNew();
+        while ((!done || !ui.IsDisposed) && clock.Elapsed.TotalSeconds < 90)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+
+        Assert.NotEqual(0, ui.OwnerWindow);                                     // the restore asked its window
+        Assert.Equal("2/2 windows placed, 1 apps launched, 0 not found", result?.ToString());
+        Assert.True(ui.IsDisposed);                                             // summary shown, then closed by itself
+    }
+
+    [Fact]
+    public void CancellingStopsTheRestore()
+    {
+        using var desktop = new Desktop(RestoreTests.Left);
+        var editor = desktop.Start("editor");
+        var snap = WindowCapture.TakeSnapshot(RestoreTests.Fast());
+        Desktop.Place(Desktop.Hwnd(editor), 3, new RECT(0, 0, 10, 10));
+        var cts = new CancellationTokenSource();
+        using var ui = new RestoreOverlay(snap, cts, 0);
+        ui.Show();
+
+        var clock = Stopwatch.StartNew();
+        var restore = Task.Run(() => new Restorer(snap, RestoreTests.Fast(), ui).Run(cts.Token));
+        cts.CancelAfter(1500);                                                  // what the window's Cancel does
+        while (!restore.IsCompleted && clock.Elapsed.TotalSeconds < 60)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+
+        Assert.True(clock.Elapsed.TotalSeconds < 10, "a restore watches its windows for 20 s unless cancelled");
+        Assert.Equal(1, restore.Result.Placed);
+    }
+}
