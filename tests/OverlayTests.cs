@@ -17,8 +17,10 @@ public class OverlayTests
         var settings = RestoreTests.Fast();
         settings.AutoCloseProgressSeconds = 1;
 
+        // Mono's WinForms context posts to the first thread that made a window, maybe another test's: done may come on any thread.
+        SynchronizationContext.SetSynchronizationContext(new AnyThread());
         RestoreResult? result = null;
-        var done = false;
+        var done = false;   // set from another thread
         var ui = RestoreRunner.Start(snap, settings, waitForSystem: false, r => { result = r; done = true; })!;
         var clock = Stopwatch.StartNew();
         while ((!done || !ui.IsDisposed) && clock.Elapsed.TotalSeconds < 90)
@@ -55,4 +57,7 @@ public class OverlayTests
         Assert.True(clock.Elapsed.TotalSeconds < 10, "a restore watches its windows for 20 s unless cancelled");
         Assert.Equal(1, restore.Result.Placed);
     }
+
+    /// Not replaced by WinForms' own context, as a plain SynchronizationContext would be.
+    private sealed class AnyThread : SynchronizationContext;
 }

@@ -11,7 +11,7 @@ public class RestoreTests
     public void RestoreStartsWhatWasClosedAndPutsEveryWindowBackInOrder()
     {
         using var desktop = new Desktop(Left);
-        var notepad = desktop.Start("notepad", @"C:\docs\a.txt");
+        var notepad = desktop.Start("notepad", @"""C:\docs\a.txt""");
         var editor = desktop.Start("editor");
         var viewer = desktop.Start("viewer");
         Desktop.Place(Desktop.Hwnd(editor), 1, new RECT(300, 200, 1100, 800));
@@ -33,7 +33,7 @@ public class RestoreTests
     public void DryRunMatchesByTitleOrDocumentAndLaunchesOnlyWhatIsMissing()
     {
         using var desktop = new Desktop(Left);
-        desktop.Start("notepad", @"C:\docs\a.txt");
+        desktop.Start("notepad", @"""C:\docs\a.txt""");
         desktop.Start("editor", "Draft");
         var notes = desktop.Start("editor", "Notes");
         var snap = WindowCapture.TakeSnapshot(Fast());

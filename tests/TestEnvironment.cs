@@ -1,5 +1,9 @@
 using System.Runtime.CompilerServices;
 
+// Mono loads assemblies unreliably from two threads at once ("Method has zero rva"), and its Windows
+// Forms keeps one window thread well: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Rewindow.Tests;
 
 /// Every test run gets its own data folder, away from the real one (test.runsettings moves the Mono registry).
