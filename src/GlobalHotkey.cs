@@ -1,7 +1,8 @@
 namespace Rewindow;
 
 /// A system-wide keyboard shortcut, registered for a hidden window that receives WM_HOTKEY.
-internal sealed class GlobalHotkey : NativeWindow, IDisposable
+/// (A Control rather than a NativeWindow: Mono cannot destroy a bare NativeWindow's handle.)
+internal sealed class GlobalHotkey : Control
 {
     private const int WM_HOTKEY = 0x0312;
     private const int Id = 1;
@@ -11,7 +12,7 @@ internal sealed class GlobalHotkey : NativeWindow, IDisposable
     public GlobalHotkey(Action pressed)
     {
         _pressed = pressed;
-        CreateHandle(new CreateParams { Caption = "ReWindow hotkey" });
+        CreateHandle();
     }
 
     /// "[Ctrl+][Alt+][Shift+][Win+]X"; empty turns the shortcut off. False when it is malformed or taken.
@@ -40,9 +41,9 @@ internal sealed class GlobalHotkey : NativeWindow, IDisposable
         base.WndProc(ref m);
     }
 
-    public void Dispose()
+    protected override void Dispose(bool disposing)
     {
-        Set("");
-        DestroyHandle();
+        if (disposing) Set("");
+        base.Dispose(disposing);
     }
 }

@@ -5,9 +5,39 @@ internal static class TrayMenuRenderer
 {
     public static void Apply(ContextMenuStrip menu)
     {
-        menu.Renderer = new ToolStripProfessionalRenderer(new Colors()) { RoundedEdges = false };
+        menu.Renderer = new Renderer();
         menu.Padding = new Padding(2, 4, 2, 4);
         menu.BackColor = Color.FromArgb(249, 249, 249);
+    }
+
+    private sealed class Renderer() : ToolStripProfessionalRenderer(new Colors())
+    {
+        /// Mono paints a menu's items only while it is open; a picture of the closed menu
+        /// (--render-menu) draws them here.
+        protected override void OnRenderToolStripBackground(ToolStripRenderEventArgs e)
+        {
+            base.OnRenderToolStripBackground(e);
+            if (e.ToolStrip.Visible || Type.GetType("Mono.Runtime") == null) return;
+            foreach (ToolStripItem item in e.ToolStrip.Items)
+            {
+                if (!item.Available) continue;
+                var state = e.Graphics.Save();
+                e.Graphics.TranslateTransform(item.Bounds.Left, item.Bounds.Top);
+                if (item is ToolStripSeparator)
+                    DrawSeparator(new ToolStripSeparatorRenderEventArgs(e.Graphics, (ToolStripSeparator)item, false));
+                else
+                {
+                    var text = new Rectangle(32, 0, item.Width - 40, item.Height);
+                    DrawItemText(new ToolStripItemTextRenderEventArgs(e.Graphics, item, item.Text, text, item.Enabled ? Color.Black : Color.Gray,
+                        item.Font, ContentAlignment.MiddleLeft));
+                    if (item is ToolStripMenuItem { Checked: true } check)
+                        DrawItemCheck(new ToolStripItemImageRenderEventArgs(e.Graphics, check, new Rectangle(4, (item.Height - 16) / 2, 16, 16)));
+                    if (item is ToolStripMenuItem { HasDropDownItems: true })
+                        DrawArrow(new ToolStripArrowRenderEventArgs(e.Graphics, item, new Rectangle(item.Width - 20, 0, 16, item.Height), Color.Black, ArrowDirection.Right));
+                }
+                e.Graphics.Restore(state);
+            }
+        }
     }
 
     private sealed class Colors : ProfessionalColorTable
