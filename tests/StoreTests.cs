@@ -22,6 +22,7 @@ public class StoreTests
             ],
         };
 
+        if (Directory.Exists(Store.HistoryDir)) Directory.Delete(Store.HistoryDir, true);   // other tests save too
         for (var i = 0; i < 3; i++)
             Store.Save(new Snapshot { SavedAt = snap.SavedAt.AddDays(-1 - i) }, historyCount: 2);
         Store.Save(snap, historyCount: 2);
