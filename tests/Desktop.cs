@@ -22,8 +22,7 @@ internal sealed class Desktop : IDisposable
     {
         var p = Process.Start(new ProcessStartInfo(Path.Combine(Apps, app + ".exe"), arguments) { UseShellExecute = false })!;
         _started.Add(p);
-        for (var i = 0; i < 100 && Hwnd(p) == 0; i++)
-            Thread.Sleep(50);
+        WaitFor(() => Hwnd(p) != 0, 5);
         Assert.NotEqual(0, Hwnd(p));
         return p;
     }
@@ -44,6 +43,18 @@ internal sealed class Desktop : IDisposable
 
     public static nint Hwnd(Process p) =>
         Windows().Where(f => f[2] == p.Id.ToString()).Select(f => (nint)Convert.ToInt64(f[1], 16)).FirstOrDefault();
+
+    /// Keeps the test thread's windows answering until the condition holds or the time is up.
+    public static bool WaitFor(Func<bool> condition, int seconds)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!condition() && clock.Elapsed.TotalSeconds < seconds)
+        {
+            System.Windows.Forms.Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        return condition();
+    }
 
     public static void Place(nint hwnd, int showCmd, RECT normal)
     {

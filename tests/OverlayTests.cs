@@ -22,12 +22,7 @@ public class OverlayTests
         RestoreResult? result = null;
         var done = false;   // set from another thread
         var ui = RestoreRunner.Start(snap, settings, waitForSystem: false, r => { result = r; done = true; })!;
-        var clock = Stopwatch.StartNew();
-        while ((!done || !ui.IsDisposed) && clock.Elapsed.TotalSeconds < 90)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
+        Desktop.WaitFor(() => done && ui.IsDisposed, 90);
 
         Assert.NotEqual(0, ui.OwnerWindow);                                     // the restore asked its window
         Assert.Equal("2/2 windows placed, 1 apps launched, 0 not found", result?.ToString());
@@ -48,11 +43,7 @@ public class OverlayTests
         var clock = Stopwatch.StartNew();
         var restore = Task.Run(() => new Restorer(snap, RestoreTests.Fast(), ui).Run(cts.Token));
         cts.CancelAfter(1500);                                                  // what the window's Cancel does
-        while (!restore.IsCompleted && clock.Elapsed.TotalSeconds < 60)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
+        Desktop.WaitFor(() => restore.IsCompleted, 60);
 
         Assert.True(clock.Elapsed.TotalSeconds < 10, "a restore watches its windows for 20 s unless cancelled");
         Assert.Equal(1, restore.Result.Placed);

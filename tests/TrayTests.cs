@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -7,17 +6,6 @@ namespace Rewindow.Tests;
 [Collection(Desktop.Collection)]
 public class TrayTests
 {
-    static void WaitFor(Func<bool> condition, int seconds)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!condition() && clock.Elapsed.TotalSeconds < seconds)
-        {
-            Application.DoEvents();
-            Thread.Sleep(50);
-        }
-        Assert.True(condition());
-    }
-
     [Fact]
     public void MenuSavesPutsBackAndListsTheHistory()
     {
@@ -28,12 +16,12 @@ public class TrayTests
         var saved = Store.History().Count();
 
         Item("Save layout now").PerformClick();
-        WaitFor(() => Store.History().Count() > saved, 10);
+        Assert.True(Desktop.WaitFor(() => Store.History().Count() > saved, 10));
         var place = Desktop.Where(editor);
         Desktop.Place(Desktop.Hwnd(editor), 1, new RECT(600, 400, 1400, 1000));
 
         Item("Put windows back for this monitor setup").PerformClick();
-        WaitFor(() => Desktop.Where(editor) == place, 40);
+        Assert.True(Desktop.WaitFor(() => Desktop.Where(editor) == place, 40));
 
         var history = Item("Restore from history");
         history.ShowDropDown();
@@ -52,7 +40,7 @@ public class TrayTests
         try
         {
             var before = Store.History().Count();
-            WaitFor(() => Store.History().Count() == before + 1, 15);
+            Assert.True(Desktop.WaitFor(() => Store.History().Count() == before + 1, 15));
             Thread.Sleep(10500);                                                 // the next tick finds nothing new
             Assert.Equal(before + 1, Store.History().Count());
         }
