@@ -18,9 +18,11 @@ internal sealed class Desktop : IDisposable
     public Desktop(params string[] monitors) => File.WriteAllLines(StatePath, monitors.Select(m => "monitor\t" + m));
 
     /// Starts a stand-in app (notepad, editor, viewer) as Launcher would, and waits for its window.
-    public Process Start(string app, string arguments = "")
+    public Process Start(string app, string arguments = "", bool elevated = false)
     {
-        var p = Process.Start(new ProcessStartInfo(Path.Combine(Apps, app + ".exe"), arguments) { UseShellExecute = false })!;
+        var info = new ProcessStartInfo(Path.Combine(Apps, app + ".exe"), arguments) { UseShellExecute = false };
+        if (elevated) info.EnvironmentVariables["REWINDOW_ELEVATED"] = "1";   // the stand-in's administrator process
+        var p = Process.Start(info)!;
         _started.Add(p);
         WaitFor(() => Hwnd(p) != 0, 5);
         Assert.NotEqual(0, Hwnd(p));

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace Rewindow.Tests;
 
 [Collection(Desktop.Collection)]
@@ -75,5 +77,34 @@ public class RestoreTests
         Assert.Equal(1, r.Placed);
         Assert.Equal("2000,100,2800,700", Desktop.Where(notepad).Rect);
         Assert.Equal("500,300,1300,900", Desktop.Where(editor).Rect);
+    }
+
+    [Fact]
+    public void TheHelperTaskPlacesAnAdministratorWindowThisProcessMayNotMove()
+    {
+        using var desktop = new Desktop(Left);
+        var admin = desktop.Start("notepad", elevated: true);
+        var (_, saved) = Desktop.Where(admin);
+        var snap = WindowCapture.TakeSnapshot(Fast());
+        Desktop.Place(Desktop.Hwnd(admin), 1, new RECT(900, 500, 1700, 1000));
+        Assert.Equal(1, RunProgram("--install-helper"));                        // needs an administrator
+        Assert.Equal(0, RunProgram("--install-helper", elevated: true));
+
+        Assert.Equal(1, new Restorer(snap, Fast()).Run().Placed);               // handed to the task (--place-job)
+
+        Assert.True(Desktop.WaitFor(() => Desktop.Where(admin).Rect == saved, 30));
+        Assert.Equal(0, RunProgram("--uninstall-helper"));
+        Assert.False(ElevatedHelper.IsTaskInstalled());
+    }
+
+    /// Runs the built program, not the test runner's shadow copy, as a user would from a command prompt
+    /// (an administrator one when elevated).
+    private static int RunProgram(string arguments, bool elevated = false)
+    {
+        var info = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Rewindow.exe")}\" {arguments}") { UseShellExecute = false };
+        if (elevated) info.EnvironmentVariables["REWINDOW_ELEVATED"] = "1";
+        using var p = Process.Start(info)!;
+        p.WaitForExit();
+        return p.ExitCode;
     }
 }
