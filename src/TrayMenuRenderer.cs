@@ -28,8 +28,10 @@ internal static class TrayMenuRenderer
                 else
                 {
                     var text = new Rectangle(32, 0, item.Width - 40, item.Height);
-                    DrawItemText(new ToolStripItemTextRenderEventArgs(e.Graphics, item, item.Text, text, item.Enabled ? Color.Black : Color.Gray,
-                        item.Font, ContentAlignment.MiddleLeft));
+                    var color = item.Enabled ? Color.Black : Color.Gray;
+                    DrawItemText(new ToolStripItemTextRenderEventArgs(e.Graphics, item, item.Text, text, color, item.Font, ContentAlignment.MiddleLeft));
+                    if (item is ToolStripMenuItem { ShortcutKeyDisplayString: { } keys })
+                        DrawItemText(new ToolStripItemTextRenderEventArgs(e.Graphics, item, keys, text, color, item.Font, ContentAlignment.MiddleRight));
                     if (item is ToolStripMenuItem { Checked: true } check)
                         DrawItemCheck(new ToolStripItemImageRenderEventArgs(e.Graphics, check, new Rectangle(4, (item.Height - 16) / 2, 16, 16)));
                     if (item is ToolStripMenuItem { HasDropDownItems: true })

@@ -56,6 +56,7 @@ static class Program
             preview.PerformLayout();
             var mpref = preview.GetPreferredSize(Size.Empty);
             preview.Size = mpref;
+            mpref = preview.Size;                                     // Mono widens it for the shortcut column, as when open
             using var mfull = new Bitmap(mpref.Width, mpref.Height);
             preview.DrawToBitmap(mfull, new Rectangle(Point.Empty, mpref));
             mfull.Save(args[1]);
