@@ -25,12 +25,17 @@ internal sealed class GlobalHotkey : Control
         uint modifiers = 0x4000;   // MOD_NOREPEAT
         var parts = hotkey.Split('+').Select(p => p.Trim()).ToList();
         foreach (var part in parts.Take(parts.Count - 1))
-            modifiers |= part.ToLowerInvariant() switch
+        {
+            var modifier = part.ToLowerInvariant() switch
             {
                 "alt" => 1u, "ctrl" or "control" => 2u, "shift" => 4u, "win" => 8u,
                 _ => 0u,
             };
-        if (!Enum.TryParse(parts[^1], true, out Keys key) || (modifiers & 0xF) == 0)
+            if (modifier == 0) return false;
+            modifiers |= modifier;
+        }
+        var last = parts[^1].Length == 1 && char.IsDigit(parts[^1][0]) ? "D" + parts[^1] : parts[^1];   // "1" is Keys.D1, not the value 1
+        if (!Enum.TryParse(last, true, out Keys key) || (modifiers & 0xF) == 0)
             return false;
         return _registered = Native.RegisterHotKey(Handle, Id, modifiers, (uint)key);
     }

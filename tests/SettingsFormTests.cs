@@ -32,6 +32,12 @@ public class SettingsFormTests
         Find<NumericUpDown>(cancelled, "AutosaveIntervalSeconds").Value = 600;
         Find<Button>(cancelled, "Cancel").PerformClick();
         Assert.Equal(120, Store.LoadSettings().AutosaveIntervalSeconds);
+
+        var text = File.ReadAllText(Store.SettingsPath);
+        File.WriteAllText(Store.SettingsPath, text.Replace("120", "\"120\""));      // a slip made by hand: defaults for now,
+        Assert.Equal(new Settings().AutosaveIntervalSeconds, Store.LoadSettings().AutosaveIntervalSeconds);
+        Assert.Contains("\"120\"", File.ReadAllText(Store.SettingsPath));             // and the user's file stays
+        File.WriteAllText(Store.SettingsPath, text);
     }
 
     [Fact]

@@ -61,6 +61,10 @@ public class TrayTests
         Assert.Contains("hidden", Desktop.Windows().Single(f => f[3] == "SysListView32")[6]);
         Assert.True(DesktopIcons.Toggle());
         Assert.True(DesktopIcons.AreVisible());
+
+        using var hotkey = new GlobalHotkey(() => DesktopIcons.Toggle());        // the tray's shortcut
+        Assert.True(hotkey.Set("Ctrl+Alt+1"));
+        Assert.Contains(File.ReadAllLines(Desktop.StatePath), l => l.StartsWith("hotkey\t0x3\t0x31\t"));
     }
 
     [Fact]

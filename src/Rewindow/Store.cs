@@ -49,6 +49,7 @@ internal static class Store
         catch (System.Exception ex)
         {
             Log.Write("settings.json invalid, using defaults: " + ex.Message);
+            return new Settings();
         }
         var s = new Settings();
         try { SaveSettings(s); } catch { }
