@@ -385,8 +385,10 @@ internal sealed class Restorer
 				_observer?.OnStatus("Starting " + DisplayName(any) + "…");
 				var asAdmin = any.Elevated && _settings.ElevatedApps == ElevatedAppsMode.Prompt;
 				if (Launcher.Launch(any, runAsAdmin: asAdmin, owner: 0))
+				{
 					result.Launched++;
-				launchedKeys.Add(group.Key);
+					launchedKeys.Add(group.Key);
+				}
 				Thread.Sleep(_settings.LaunchDelayMs);
 				latest = CaptureNew(firstSeen);
 				AssignAndApply(pending, latest, assignments, firstSeen, force: false);

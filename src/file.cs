@@ -393,7 +393,7 @@ static class Program
     public static IDisposable AcquireRestoreGuard()
     {
         var m = new Mutex(false, RestoreMutexName);
-        try { m.WaitOne(0); }
+        try { m.WaitOne(); }
         catch (AbandonedMutexException) { /* previous holder died; we now own it */ }
         return new MutexGuard(m);
     }

@@ -102,7 +102,7 @@ internal sealed class AdminSession
 	public void Pump(Action<WindowInfo, WindowRestoreState> onState, Action<string> onStatus)
 	{
 		if (Finished) { return; }
-		if (Declined) { Finished = true; return; }
+		if (Declined) { Finish(); return; }
 		if (!_started) { return; }
 
 		bool exited = false;
@@ -151,6 +151,7 @@ internal sealed class AdminSession
 	{
 		if (Finished) { return; }
 		Finished = true;
+		_process?.Dispose();
 		try { File.Delete(_progressPath); } catch { }
 	}
 

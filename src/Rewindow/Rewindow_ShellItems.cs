@@ -93,11 +93,11 @@ internal static class ShellItems
     {
         using var raw = System.Drawing.Image.FromHbitmap(hbm);
         var rect = new System.Drawing.Rectangle(0, 0, raw.Width, raw.Height);
+        if (raw.PixelFormat != System.Drawing.Imaging.PixelFormat.Format32bppRgb)
+            return new System.Drawing.Bitmap(raw);
         var data = raw.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, raw.PixelFormat);
         try
         {
-            if (raw.PixelFormat != System.Drawing.Imaging.PixelFormat.Format32bppRgb)
-                return new System.Drawing.Bitmap(raw);
             using var view = new System.Drawing.Bitmap(data.Width, data.Height, data.Stride,
                 System.Drawing.Imaging.PixelFormat.Format32bppArgb, data.Scan0);
             var copy = new System.Drawing.Bitmap(view);
