@@ -107,9 +107,9 @@ static class Program
                     var key = args.Skip(1).FirstOrDefault(a => !a.StartsWith("--"));
                     if (key != null && args.Contains("--check"))         // verify only — no state is written
                     {
-                        var kk = License.Verify(key);
-                        Console.WriteLine(kk == null ? "Not a valid key." : $"Valid key for {kk.Email}, issued {kk.Issued:yyyy-MM-dd} ({kk.Reference}).");
-                        return kk == null ? 1 : 0;
+                        var verified = License.Verify(key);
+                        Console.WriteLine(verified == null ? "Not a valid key." : $"Valid key for {verified.Email}, issued {verified.Issued:yyyy-MM-dd} ({verified.Reference}).");
+                        return verified == null ? 1 : 0;
                     }
                     if (key != null)
                     {

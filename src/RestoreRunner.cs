@@ -85,7 +85,7 @@ internal static class RestoreRunner
                 bool? approved = null;
                 var answered = new ManualResetEventSlim();
                 ui.OnStatus($"Waiting for you: {needsAdmin.Count} window(s) need administrator permission");
-                ui.RequestAdminApproval(needsAdmin, suggested: true, ok => { approved = ok; answered.Set(); });
+                ui.RequestAdminApproval(needsAdmin, launchNeeded: true, ok => { approved = ok; answered.Set(); });
                 while (!answered.Wait(200) && !cts.IsCancellationRequested) { }
                 if (approved == true) Replay(needsAdmin);
                 else foreach (var w in needsAdmin) { ui.OnState(w, WindowRestoreState.Skipped); skipped++; }

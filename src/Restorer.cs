@@ -193,10 +193,10 @@ internal sealed class Restorer
 
 		// From here on administrator windows go to the helper worker when it is installed
 		// (see ElevatedHelper).
-		var everELevated = !ProcessInfo.CurrentProcessElevated && !DryRun;
-		var workerReady = everELevated && ElevatedHelper.IsTaskInstalled();
+		var mayElevate = !ProcessInfo.CurrentProcessElevated && !DryRun;
+		var workerReady = mayElevate && ElevatedHelper.IsTaskInstalled();
 
-		if (everELevated)
+		if (mayElevate)
 		{
 			if (workerReady)
 				Dispatch(Elevated());
@@ -594,7 +594,7 @@ internal sealed class Restorer
 		if (s.Title != l.Title && !string.Equals(DocumentOf(s), DocumentOf(l), StringComparison.OrdinalIgnoreCase))
 			return 0;
 
-		var score = MaxReapply;
+		var score = 10;
 		if (s.Title == l.Title) score += 100;
 		else score += (int)(60 * TitleSimilarity(s.Title, l.Title));
 		if (s.ClassName == l.ClassName) score += 5;
