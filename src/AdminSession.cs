@@ -20,7 +20,7 @@ internal sealed class AdminSession
 	/// </summary>
 	public volatile bool Declined;
 
-	public bool Finished { get; private set; } = false;
+	public bool Finished { get; private set; }
 
 	public int Launched { get; private set; }
 
@@ -201,7 +201,7 @@ internal sealed class AdminSession
 			Preassigned = preassigned,
 			OnlyElevatedLive = true,
 		};
-		restorer.Run(default);
+		restorer.Run();
 
 		Log.Write("Admin session finished");
 		return 0;

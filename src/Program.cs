@@ -311,7 +311,7 @@ static class Program
         Console.WriteLine();
         foreach (var w in s.Windows.OrderBy(w => w.DesktopIndex).ThenBy(w => w.MonitorGdiName))
         {
-            var state = w.ShowCmd switch { 2 => "min", 3 => "max", _ => "normal" };
+            var state = w.ShowCmd switch { Native.SW_SHOWMINIMIZED => "min", Native.SW_SHOWMAXIMIZED => "max", _ => "normal" };
             var desk = w.OnAllDesktops ? "all desktops" : $"desktop {w.DesktopIndex + 1}";
             var monName = s.Monitors.FirstOrDefault(m => m.DevicePath == w.MonitorDevicePath)?.FriendlyName ?? w.MonitorGdiName;
             Console.WriteLine($"  {desk,-12} {monName,-16} {state,-6} {w.NormalRect,-22} {(w.Elevated ? "[admin] " : "")}{w}");

@@ -576,7 +576,7 @@ internal sealed class Restorer
 	/// maximized where it was not (or the other way round).
 	private static bool Displaced(WindowInfo saved, WindowInfo live)
 		=> live.MonitorDevicePath != saved.MonitorDevicePath
-			|| saved.ShowCmd == 3 != (live.ShowCmd == 3);
+			|| saved.ShowCmd == Native.SW_SHOWMAXIMIZED != (live.ShowCmd == Native.SW_SHOWMAXIMIZED);
 
 	private bool CanPlace(Assignment a) => !a.Elevated || ProcessInfo.CurrentProcessElevated;
 
@@ -665,7 +665,7 @@ internal sealed class Restorer
 
 		int flags = 0x0004 /*WPF_ASYNCWINDOWPLACEMENT*/;
 		if (s.ShowCmd == Native.SW_SHOWMINIMIZED)
-			flags |= (int)(s.PlacementFlags & Native.WPF_RESTORETOMAXIMIZED);
+			flags |= s.PlacementFlags & Native.WPF_RESTORETOMAXIMIZED;
 
 		var wp = new WINDOWPLACEMENT
 		{

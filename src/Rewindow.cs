@@ -1,7 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Text.Json;
-using Microsoft.Win32;
-
 namespace Rewindow;
 
 internal struct POINT {

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace Rewindow;
@@ -11,25 +10,25 @@ namespace Rewindow;
 // icon, which for Calculator/Photos/Terminal/etc is not the app's own logo).
 internal static class ShellItems
 {
-    [System.Runtime.InteropServices.ComImport]
-    [System.Runtime.InteropServices.Guid("43826D1E-E718-42EE-BC55-A1E261C37BFE")]
-    [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
+    [ComImport]
+    [Guid("43826D1E-E718-42EE-BC55-A1E261C37BFE")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IShellItem
     {
-        void BindToHandler(System.IntPtr pbc, in System.Guid bhid, in System.Guid riid, out System.IntPtr ppv);
+        void BindToHandler(IntPtr pbc, in Guid bhid, in Guid riid, out IntPtr ppv);
         void GetParent(out IShellItem ppsi);
-        void GetDisplayName(uint sigdn, out System.IntPtr name);
+        void GetDisplayName(uint sigdn, out IntPtr name);
         void GetAttributes(uint mask, out uint attribs);
         void Compare(IShellItem psi, uint hint, out int order);
     }
 
-    [System.Runtime.InteropServices.ComImport]
-    [System.Runtime.InteropServices.Guid("BCC18B79-BA16-442F-80C4-8A59C30C463B")]
-    [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
+    [ComImport]
+    [Guid("BCC18B79-BA16-442F-80C4-8A59C30C463B")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IShellItemImageFactory
     {
-        [System.Runtime.InteropServices.PreserveSig]
-        int GetImage(SIZE size, int flags, out System.IntPtr phbm);
+        [PreserveSig]
+        int GetImage(SIZE size, int flags, out IntPtr phbm);
     }
 
     private struct SIZE
@@ -38,13 +37,13 @@ internal static class ShellItems
         public int cy;
     }
 
-    [System.Runtime.InteropServices.DllImport("shell32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, PreserveSig = false)]
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode, PreserveSig = false)]
     private static extern void SHCreateItemFromParsingName(
-        string path, System.IntPtr pbc, in System.Guid riid,
-        [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)] out object item);
+        string path, IntPtr pbc, in Guid riid,
+        [MarshalAs(UnmanagedType.Interface)] out object item);
 
-    [System.Runtime.InteropServices.DllImport("gdi32.dll")]
-    private static extern bool DeleteObject(System.IntPtr h);
+    [DllImport("gdi32.dll")]
+    private static extern bool DeleteObject(IntPtr h);
 
     private static object? Item(string aumid)
     {
@@ -52,7 +51,7 @@ internal static class ShellItems
         {
             object item;
             var guid = typeof(IShellItem).GUID;
-            SHCreateItemFromParsingName("shell:AppsFolder\\" + aumid, System.IntPtr.Zero, in guid, out item);
+            SHCreateItemFromParsingName("shell:AppsFolder\\" + aumid, IntPtr.Zero, in guid, out item);
             return item;
         }
         catch { return null; }
@@ -73,7 +72,7 @@ internal static class ShellItems
         finally { Marshal.ReleaseComObject(si); }
     }
 
-    public static System.Drawing.Image? Icon(string aumid, int size)
+    public static Image? Icon(string aumid, int size)
     {
         var f = Item(aumid) as IShellItemImageFactory;
         if (f == null) return null;
@@ -89,19 +88,18 @@ internal static class ShellItems
 
     // Image.FromHbitmap loads the 32-bit bitmap from IShellItemImageFactory without its alpha channel.
     // Reread those pixels as ARGB so the icon keeps its transparency.
-    private static System.Drawing.Bitmap FromHBitmapWithAlpha(System.IntPtr hbm)
+    private static Bitmap FromHBitmapWithAlpha(IntPtr hbm)
     {
-        using var raw = System.Drawing.Image.FromHbitmap(hbm);
-        var rect = new System.Drawing.Rectangle(0, 0, raw.Width, raw.Height);
-        if (raw.PixelFormat != System.Drawing.Imaging.PixelFormat.Format32bppRgb)
-            return new System.Drawing.Bitmap(raw);
-        var data = raw.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, raw.PixelFormat);
+        using var raw = Image.FromHbitmap(hbm);
+        var rect = new Rectangle(0, 0, raw.Width, raw.Height);
+        if (raw.PixelFormat != PixelFormat.Format32bppRgb)
+            return new Bitmap(raw);
+        var data = raw.LockBits(rect, ImageLockMode.ReadOnly, raw.PixelFormat);
         try
         {
-            using var view = new System.Drawing.Bitmap(data.Width, data.Height, data.Stride,
-                System.Drawing.Imaging.PixelFormat.Format32bppArgb, data.Scan0);
-            var copy = new System.Drawing.Bitmap(view);
-            return copy;
+            using var view = new Bitmap(data.Width, data.Height, data.Stride,
+                PixelFormat.Format32bppArgb, data.Scan0);
+            return new Bitmap(view);
         }
         finally { raw.UnlockBits(data); }
     }
